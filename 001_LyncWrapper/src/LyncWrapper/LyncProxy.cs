@@ -171,7 +171,7 @@ namespace LyncWrapper
         /// </summary>
         public void Initialize()
         {
-            this._forceCallPresencesList = new List<Availability>();
+            this._forceCallPresencesList = this._forceCallPresencesList ?? new List<Availability>();
             this._sq = new ConcurrentQueue<LyncObserverData>();
 
             // This event is not thread safe so only set this still in main thread.
