@@ -21,6 +21,17 @@ namespace ManagedAdapter
 		private bool m_tracingEnabled = false;
 		private bool m_errorTracingEnabled = false;
 
+		public EwsRoomEvents(ManagedBridgePrivate bp)
+		{
+			m_bp = bp;
+			m_bgw = new BackgroundWorker();
+			m_bgw.WorkerReportsProgress = true;
+			m_bgw.WorkerSupportsCancellation = true;
+			m_bgw.DoWork += Bgw_DoWork;
+			m_bgw.ProgressChanged += Bgw_ProgressChanged;
+			m_bgw.RunWorkerCompleted += Bgw_RunWorkerCompleted;
+		}
+
 		#region user interface
 		[return: MarshalAs(UnmanagedType.U1)]
 		public bool setupService(string uname, string pw, string meetingRoomID, string serviceUrl, enEwsTracing tracingOn)

@@ -38,6 +38,7 @@ namespace ManagedAdapter
 			m_LoggingLevel = enMessageType.enDebug;
 			m_Exiting = false;
 			m_Interval = 60000;
+			m_CalEvents = new EwsRoomEvents(this);
 		}
 
 		private void Cleanup()
