@@ -98,6 +98,12 @@ namespace Tests
             this._phrases.Add(phrase);
         }
 
+        // Reading fails from then on.
+        public void Unplug()
+        {
+            this._phrases.CompleteAdding();
+        }
+
         public override string ReadLine()
         {
             return this._phrases.Take();

@@ -107,7 +107,7 @@ namespace Tests
         }
 
         [Fact]
-        public void ListeningFailsWithoutCommandsOrRecognizer()
+        public void ListeningFailsWithoutCommandsOrRecognizerOrMicrophone()
         {
             using (var host = new Host(enMessageType.enDebug))
             {
@@ -120,6 +120,15 @@ namespace Tests
                 host.Bridge.SetupAndStartListening(0.8, "fr-FR", new[] { "allumer" });
                 Assert.StartsWith("enFatal Failed to start listening", host.Calls()[1]);
                 Assert.Equal("ListeningActive False", host.Calls().Last());
+            }
+
+            var microphone = new Microphone();
+            using (var host = new Host(enMessageType.enDebug))
+            {
+                host.Bridge.SetupAndStartListening(0.8, "en-US", new[] { "lights on" });
+                microphone.Unplug();
+                Assert.True(host.WaitFor("ListeningActive False"));
+                Assert.Contains(host.Calls(), c => c.StartsWith("enFatal Error encountered with speech"));
             }
         }
 
