@@ -81,6 +81,12 @@ namespace Tests
             this._proxy.PresenceSet(Availability.DoNotDisturb);
             Assert.True(this.WaitFor("PresenceChanged DoNotDisturb"));
             Assert.Equal(ContactAvailability.DoNotDisturb, LyncClient.GetClient().Self.Contact.GetContactInformation(ContactInformationType.Availability));
+
+            // A publication that the client fails is logged, and later ones still come back.
+            this._proxy.PresenceSet(Availability.Invalid);
+            Assert.True(this.WaitFor("MESSAGE_ERROR Exception while setting presence: The availability Invalid can't be published."));
+            this._proxy.PresenceSet(Availability.Away);
+            Assert.True(this.WaitFor("PresenceChanged Away"));
         }
 
         [Fact]

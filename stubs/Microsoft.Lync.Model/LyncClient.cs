@@ -6,6 +6,7 @@ namespace Microsoft.Lync.Model
     using System.Collections.Generic;
     using System.Diagnostics;
     using System.Linq;
+    using System.Threading;
     using System.Threading.Tasks;
     using Microsoft.Lync.Model.Conversation;
 
@@ -138,7 +139,8 @@ namespace Microsoft.Lync.Model
         public Contact Contact { get; private set; }
 
         /// <summary>
-        /// Publishes the availability (an int) and the activity id (cleared when none is given) on the self contact.
+        /// Publishes the availability (an int) and the activity id (cleared when none is given) on the self contact, later on
+        /// a thread of the client's. An availability that the client does not have fails the publication: its End throws.
         /// </summary>
         public IAsyncResult BeginPublishContactInformation(IEnumerable<KeyValuePair<PublishableContactInformationType, object>> contactInformation, AsyncCallback callback, object state)
         {
@@ -155,12 +157,30 @@ namespace Microsoft.Lync.Model
                 }
             }
 
-            this.Contact.SetContactInformation(values);
-            return LyncClient.Completed(callback, state);
+            var done = new TaskCompletionSource<object>(state);
+            ThreadPool.QueueUserWorkItem(_ =>
+            {
+                object availability;
+                if (values.TryGetValue(ContactInformationType.Availability, out availability)
+                    && ((ContactAvailability)availability <= ContactAvailability.None || !Enum.IsDefined(typeof(ContactAvailability), availability)))
+                {
+                    done.SetException(new ArgumentException("The availability " + availability + " can't be published."));
+                }
+                else
+                {
+                    this.Contact.SetContactInformation(values);
+                    done.SetResult(null);
+                }
+
+                callback?.Invoke(done.Task);
+            });
+
+            return done.Task;
         }
 
         public void EndPublishContactInformation(IAsyncResult result)
         {
+            ((Task)result).GetAwaiter().GetResult();
         }
     }
 

@@ -466,7 +466,17 @@ namespace LyncWrapper
                 }
 
                 logMessage("Setting Lync client presence[" + presenceState + "]", MessageType.MESSAGE_INFO);
-                this._lyncClient.Self.BeginPublishContactInformation(messageList, (result) => { _lyncClient.Self.EndPublishContactInformation(result); }, "Update my status");
+                this._lyncClient.Self.BeginPublishContactInformation(messageList, (result) =>
+                {
+                    try
+                    {
+                        _lyncClient.Self.EndPublishContactInformation(result);
+                    }
+                    catch (Exception ex)
+                    {
+                        logMessage("Exception while setting presence: " + ex.Message, MessageType.MESSAGE_ERROR);
+                    }
+                }, "Update my status");
                 return;
             }
             catch (Exception ex)
