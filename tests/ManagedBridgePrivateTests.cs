@@ -104,6 +104,16 @@ namespace Tests
                 Assert.Equal(new[] { "ListeningActive True", "CommandMatched lights off" }, host.Calls().Where(c => !c.StartsWith("en")));
                 host.Bridge.DoStopAndDisconnect();
             }
+
+            // Disposed while listening: nothing is heard after.
+            microphone = new Microphone();
+            using (var host = new Host(enMessageType.enDebug))
+            {
+                host.Bridge.SetupAndStartListening(0.8, "en-US", new[] { "lights on" });
+                host.Bridge.Dispose();
+                microphone.Say("lights on");
+                Assert.False(host.WaitFor(calls => calls.Contains("CommandMatched lights on"), 2));
+            }
         }
 
         [Fact]

@@ -96,7 +96,7 @@ namespace Microsoft.Speech.Recognition
         }
     }
 
-    public class SpeechRecognitionEngine
+    public class SpeechRecognitionEngine : IDisposable
     {
         private readonly List<string> _phrases = new List<string>();
         private TextReader _input;
@@ -143,6 +143,14 @@ namespace Microsoft.Speech.Recognition
         public void RecognizeAsyncCancel()
         {
             this.Complete(null, true);
+        }
+
+        /// <summary>
+        /// Stops listening: no phrase is recognized from then on, and no completion is told.
+        /// </summary>
+        public void Dispose()
+        {
+            Volatile.Write(ref this._running, 0);
         }
 
         private void Recognize()

@@ -44,6 +44,11 @@ namespace ManagedAdapter
 		private void Cleanup()
 		{
 			UnInitialize();
+
+			if (m_Speech != null)
+			{
+				m_Speech.Dispose();
+			}
 		}
 
 		public void UnInitialize()

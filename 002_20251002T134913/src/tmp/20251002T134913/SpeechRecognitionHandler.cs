@@ -29,6 +29,11 @@ namespace ManagedAdapter
 
 		private void Cleanup()
 		{
+			if (m_speechEngine != null)
+			{
+				m_speechEngine.Dispose();
+				m_speechEngine = null;
+			}
 		}
 
 		[return: MarshalAs(UnmanagedType.U1)]
