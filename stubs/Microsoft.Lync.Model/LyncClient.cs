@@ -140,7 +140,7 @@ namespace Microsoft.Lync.Model
 
         /// <summary>
         /// Publishes the availability (an int) and the activity id (cleared when none is given) on the self contact, later on
-        /// a thread of the client's. An availability that the client does not have fails the publication: its End throws.
+        /// a thread of the client's. An availability of None or Invalid fails the publication: its End throws.
         /// </summary>
         public IAsyncResult BeginPublishContactInformation(IEnumerable<KeyValuePair<PublishableContactInformationType, object>> contactInformation, AsyncCallback callback, object state)
         {
@@ -162,7 +162,7 @@ namespace Microsoft.Lync.Model
             {
                 object availability;
                 if (values.TryGetValue(ContactInformationType.Availability, out availability)
-                    && ((ContactAvailability)availability <= ContactAvailability.None || !Enum.IsDefined(typeof(ContactAvailability), availability)))
+                    && (ContactAvailability)availability <= ContactAvailability.None)
                 {
                     done.SetException(new ArgumentException("The availability " + availability + " can't be published."));
                 }
