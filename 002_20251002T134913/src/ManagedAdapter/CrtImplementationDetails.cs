@@ -4,7 +4,7 @@ using Microsoft.Exchange.WebServices.Data;
 
 using std;
 
-namespace d
+namespace CrtImplementationDetails
 {
     using System;
     using System.Collections;
@@ -110,19 +110,19 @@ namespace d
         [SecuritySafeCritical]
         internal void AddHandler(EventHandler handler)
         {
-            bool @lock_taken = false;
+            bool lockTaken = false;
 
             RuntimeHelpers.PrepareConstrainedRegions();
             try
             {
                 RuntimeHelpers.PrepareConstrainedRegions();
-                Monitor.Enter(ModuleUninitializer.@lock, ref @lock_taken);
+                Monitor.Enter(ModuleUninitializer.@lock, ref lockTaken);
                 RuntimeHelpers.PrepareDelegate(handler);
                 this.Push(handler);
             }
             finally
             {
-                if (@lock_taken) Monitor.Exit(ModuleUninitializer.@lock);
+                if (lockTaken) Monitor.Exit(ModuleUninitializer.@lock);
             }
         }
 
@@ -138,13 +138,13 @@ namespace d
         [PrePrepareMethod]
         private void SingletonDomainUnload(object source, EventArgs arguments)
         {
-            bool @lock_taken = false;
+            bool lockTaken = false;
 
             RuntimeHelpers.PrepareConstrainedRegions();
             try
             {
                 RuntimeHelpers.PrepareConstrainedRegions();
-                Monitor.Enter(ModuleUninitializer.@lock, ref @lock_taken);
+                Monitor.Enter(ModuleUninitializer.@lock, ref lockTaken);
 
                 System.Collections.IEnumerator enumerator = this.GetEnumerator();
                 try
@@ -160,7 +160,7 @@ namespace d
             }
             finally
             {
-                if (@lock_taken) Monitor.Exit(ModuleUninitializer.@lock);
+                if (lockTaken) Monitor.Exit(ModuleUninitializer.@lock);
             }
         }
     }
