@@ -108,7 +108,7 @@ namespace ManagedAdapter
 
 			try
 			{
-				NativeModule.igsg_FsmErrorCode = enEwsError.enNoError;
+				NativeModule.FsmErrorCode = enEwsError.enNoError;
 				m_bgw.RunWorkerAsync();
 				bRet = true;
 			}
@@ -208,7 +208,7 @@ namespace ManagedAdapter
 		protected void doConnectSetup()
 		{
 			// handle a service connection attempt.
-			bool igbg_ConnectSetupOk = false;
+			bool bConnectSetupOk = false;
 
 			if (m_service != null)
 			{
@@ -220,7 +220,7 @@ namespace ManagedAdapter
 						string emailAddress = m_meetingRoomID;
 						m_service.AutodiscoverUrl(emailAddress, RedirectionUrlValidationCallback);
 
-						igbg_ConnectSetupOk = true;
+						bConnectSetupOk = true;
 					}
 					catch (Exception e)
 					{
@@ -236,7 +236,7 @@ namespace ManagedAdapter
 					try
 					{
 						m_service.Url = new Uri(m_serviceUrl);
-						igbg_ConnectSetupOk = true;
+						bConnectSetupOk = true;
 
 						if (m_auto)
 						{
@@ -267,7 +267,7 @@ namespace ManagedAdapter
 				}
 			}
 
-			if (igbg_ConnectSetupOk)
+			if (bConnectSetupOk)
 			{
 				if (m_auto)
 				{
@@ -291,11 +291,11 @@ namespace ManagedAdapter
 					m_auto = false;
 				}
 
-				NativeModule.igsg_FsmErrorCode = enEwsError.enNoError;
+				NativeModule.FsmErrorCode = enEwsError.enNoError;
 			}
 			else
 			{
-				NativeModule.igsg_FsmErrorCode = enEwsError.enServiceSetupFailed;
+				NativeModule.FsmErrorCode = enEwsError.enServiceSetupFailed;
 			}
 		}
 
@@ -331,7 +331,7 @@ namespace ManagedAdapter
 					{
 						m_bp.Message("Connecting calendar failed: " + e.ToString(), enMessageType.enFatal);
 					}
-					NativeModule.igsg_FsmErrorCode = enEwsError.enCalendarSetupFailed;
+					NativeModule.FsmErrorCode = enEwsError.enCalendarSetupFailed;
 					return null;
 				}
 
@@ -386,13 +386,13 @@ namespace ManagedAdapter
 				doConnectSetup();
 
 				// solidify the connection to EWS or Exchange server before continuing.
-				if (NativeModule.igsg_FsmErrorCode == enEwsError.enNoError && !worker.CancellationPending)
+				if (NativeModule.FsmErrorCode == enEwsError.enNoError && !worker.CancellationPending)
 				{
 					// download and sort calendar
 					worker.ReportProgress(50);
 					findResults = getEvent();
 
-					if (NativeModule.igsg_FsmErrorCode != enEwsError.enNoError)
+					if (NativeModule.FsmErrorCode != enEwsError.enNoError)
 					{
 						e.Cancel = true;
 					}
@@ -421,12 +421,12 @@ namespace ManagedAdapter
 			{
 				try
 				{
-					if (NativeModule.igsg_FsmErrorCode != enEwsError.enNoError)
+					if (NativeModule.FsmErrorCode != enEwsError.enNoError)
 					{
-						if (NativeModule.igsg_FsmErrorCode == enEwsError.enCalendarSetupFailed
-							|| NativeModule.igsg_FsmErrorCode == enEwsError.enServiceSetupFailed)
+						if (NativeModule.FsmErrorCode == enEwsError.enCalendarSetupFailed
+							|| NativeModule.FsmErrorCode == enEwsError.enServiceSetupFailed)
 						{
-							m_bp.HandleEwsError(NativeModule.igsg_FsmErrorCode);
+							m_bp.HandleEwsError(NativeModule.FsmErrorCode);
 						}
 					}
 					else if ((e.Cancelled == true) || (((BackgroundWorker)sender).CancellationPending == true))
@@ -451,7 +451,7 @@ namespace ManagedAdapter
 					m_bp.Message("Failed to get appointment items: " + e2.ToString(), enMessageType.enFatal);
 
 					// Or this is something, might as well be network or connection problem:
-					NativeModule.igsg_FsmErrorCode = enEwsError.enProcedureSetupFailed;
+					NativeModule.FsmErrorCode = enEwsError.enProcedureSetupFailed;
 					m_bp.HandleEwsError(enEwsError.enProcedureSetupFailed);
 				}
 			}

@@ -7,7 +7,7 @@ using std;
 internal static unsafe class NativeModule
 {
 	// the state of the last EWS procedure.
-	internal static enEwsError igsg_FsmErrorCode;
+	internal static enEwsError FsmErrorCode;
 
 	// std::string on NativeVector's 24 bytes: a 16-byte inline buffer or a heap pointer at 0, size at 16, capacity at 20.
 	private static int* Size(NativeVector* str)
