@@ -129,7 +129,7 @@ namespace LyncWrapper
                 }
                 else
                 {
-                    //phase 2 - use presence-based phone #
+                    //use presence-based phone #
                     ContactAvailability ca = ContactAvailability.None;
                     String activity = string.Empty;
 

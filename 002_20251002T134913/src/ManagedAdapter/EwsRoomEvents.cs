@@ -57,8 +57,7 @@ namespace ManagedAdapter
 							// tracing data. So we want to get xml messages but change output. Errors occur when there's a xml error on it,
 							// so we can skip output if it's not an error message.
 						}
-						tf = (TraceFlags)(long)(int)tracingFlags;
-						int nTracingFlags = (int)tf;
+						tf = (TraceFlags)tracingFlags;
 
 						m_tracingEnabled = true;
 						m_service.TraceListener = this;
@@ -67,7 +66,7 @@ namespace ManagedAdapter
 
 						if (m_bp != null)
 						{
-							m_bp.Message("Enabled tracing[" + nTracingFlags + "].", enMessageType.enDebug);
+							m_bp.Message("Enabled tracing[" + (int)tf + "].", enMessageType.enDebug);
 						}
 					}
 					catch (Exception e)
@@ -168,7 +167,6 @@ namespace ManagedAdapter
 				bRet = true;
 			}
 
-			bRet = bRet ? true : false;
 			m_auto = bRet;
 			return bRet;
 		}
@@ -217,8 +215,7 @@ namespace ManagedAdapter
 				{
 					try
 					{
-						string emailAddress = m_meetingRoomID;
-						m_service.AutodiscoverUrl(emailAddress, RedirectionUrlValidationCallback);
+						m_service.AutodiscoverUrl(m_meetingRoomID, RedirectionUrlValidationCallback);
 
 						bConnectSetupOk = true;
 					}

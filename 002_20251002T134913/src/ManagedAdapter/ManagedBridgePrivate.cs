@@ -89,12 +89,11 @@ namespace ManagedAdapter
 			bool bRet = false;
 
 			// an interval must be between 60 seconds and 1 hour.
-			if ((uint)(pollinterval - 60000) <= 3540000u)
+			if (pollinterval >= 60000 && pollinterval <= 3600000)
 			{
 				bRet = true;
 			}
 
-			bRet = bRet ? true : false;
 			return bRet;
 		}
 
@@ -226,15 +225,13 @@ namespace ManagedAdapter
 		[HandleProcessCorruptedStateExceptions]
 		protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
 		{
+			if (disposing)
 			{
-				if (disposing)
-				{
-					Cleanup();
-				}
-				else
-				{
-					FinalCleanup();
-				}
+				Cleanup();
+			}
+			else
+			{
+				FinalCleanup();
 			}
 		}
 		public void Dispose()

@@ -170,11 +170,9 @@ namespace ManagedAdapter
 
 		protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
 		{
+			if (disposing)
 			{
-				if (disposing)
-				{
-					Cleanup();
-				}
+				Cleanup();
 			}
 		}
 		public void Dispose()

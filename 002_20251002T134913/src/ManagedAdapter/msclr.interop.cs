@@ -61,14 +61,14 @@ namespace msclr.interop
 
         private unsafe void _eh_Dtor()
         {
-            NativeModule.DeleteArray((void*)_ptr);
+            NativeModule.DeleteArray(_ptr);
         }
 
         [HandleProcessCorruptedStateExceptions]
         protected virtual unsafe void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
         {
             if (disposing)
-                NativeModule.DeleteArray((void*)_ptr);
+                NativeModule.DeleteArray(_ptr);
             else
                 _eh_Dtor();
         }
@@ -87,8 +87,7 @@ namespace msclr.interop
 
         public unsafe UnicodeStringHolder(char** _to_object, string _from_object)
         {
-            IntPtr ptr = Marshal.StringToHGlobalUni(_from_object);
-            _ip = (IntPtr)ptr;
+            _ip = Marshal.StringToHGlobalUni(_from_object);
             *(void**)_to_object = _ip.ToPointer();
         }
 
