@@ -114,6 +114,19 @@ namespace Tests
                 microphone.Say("lights on");
                 Assert.False(host.WaitFor(calls => calls.Contains("CommandMatched lights on"), 2));
             }
+
+            // Set up again: only the new commands are heard.
+            microphone = new Microphone();
+            using (var host = new Host(enMessageType.enDebug))
+            {
+                host.Bridge.SetupAndStartListening(0.8, "en-US", new[] { "lights on" });
+                host.Bridge.SetupAndStartListening(0.8, "en-US", new[] { "blinds down" });
+                microphone.Say("lights on");
+                microphone.Say("blinds down");
+                microphone.Say("blinds down");
+                Assert.True(host.WaitFor("CommandMatched blinds down"));
+                Assert.DoesNotContain("CommandMatched lights on", host.Calls());
+            }
         }
 
         [Fact]

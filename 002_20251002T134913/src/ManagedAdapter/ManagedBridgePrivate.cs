@@ -211,6 +211,10 @@ namespace ManagedAdapter
 				strLocale,
 				m_commands);
 
+			if (m_Speech != null)
+			{
+				m_Speech.Dispose();
+			}
 			m_Speech = speech;
 
             indicateListeningActive(speech.StartListening());

@@ -45,6 +45,8 @@ namespace ManagedAdapter
 			{
 				ReadOnlyCollection<RecognizerInfo> ri = SpeechRecognitionEngine.InstalledRecognizers();
 				
+				Cleanup();
+
 				// Initialize a new instance of the SpeechRecognitionEngine object.
 				m_speechEngine = new SpeechRecognitionEngine(new CultureInfo(m_locale));
 				
