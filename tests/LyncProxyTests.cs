@@ -1,6 +1,7 @@
 namespace Tests
 {
     using System;
+    using System.Collections.Concurrent;
     using System.Collections.Generic;
     using System.Diagnostics;
     using System.IO;
@@ -116,6 +117,10 @@ namespace Tests
             Assert.True(this.WaitFor("CallRequest +35840#123 Alice Smith Alice S"));
             Assert.DoesNotContain(call, client.ConversationManager.Conversations);
             Assert.Equal(ModalityState.Disconnected, call.Modalities[ModalityTypes.AudioVideo].State);
+
+            // Making an observer leaves the priority of the thread that makes it.
+            new LyncObserverThread(this._proxy, new ConcurrentQueue<LyncObserverData>(), new AutoResetEvent(false));
+            Assert.Equal(ThreadPriority.Normal, Thread.CurrentThread.Priority);
         }
 
         [Fact]

@@ -34,7 +34,6 @@ namespace LyncWrapper
 
         public LyncObserverThread(LyncProxy proxy, ConcurrentQueue<LyncObserverData> sq, AutoResetEvent signal)
         {
-            Thread.CurrentThread.Priority = ThreadPriority.Highest;
             this.proxy_ = proxy;
             this.sq_ = sq;
             this.signal_ = signal;
@@ -42,7 +41,8 @@ namespace LyncWrapper
         }
 
         public void Start()
-        {         
+        {
+            Thread.CurrentThread.Priority = ThreadPriority.Highest;
         }
 
         public void Stop()

@@ -531,6 +531,11 @@ namespace LyncWrapper
 
                     if (this._lyncClient != null && this._lyncClient.State == ClientState.Invalid)
                     {
+                        this.clientDied();
+                        this._lyncClient.StateChanged -= this._LyncClient_StateChanged;
+                        this._lyncClient.SignInDelayed -= this._LyncClient_SignInDelayed;
+                        this._lyncClient.CredentialRequested -= this._LyncClient_CredentialRequested;
+                        this._lyncClient.Self.Contact.ContactInformationChanged -= this._LyncClient_ContactInformationChanged;
                         this._lyncClient = null;
 
                         logMessage("Lync client in invalid state, retrying..", MessageType.MESSAGE_DEBUG);
