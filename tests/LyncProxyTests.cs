@@ -159,6 +159,18 @@ namespace Tests
 
             this.StartLync();
             Assert.True(Wait(() => this.Events().Count(e => e == "LyncConnected True") == 2));
+
+            // A call that wakes the watcher just after the process dies does not lose the report.
+            LyncClient client = LyncClient.GetClient();
+            this.KillLync();
+            client.ConversationManager.AddIncomingCall(client.ContactManager.GetContactByUri("sip:alice@example.com"), "tel:+123", false);
+            Assert.True(Wait(() => this.Events().Count(e => e == "LyncConnected False") == 2));
+
+            this.StartLync();
+            Assert.True(Wait(() => this.Events().Count(e => e == "LyncConnected True") == 3));
+            LyncClient.GetClient().ConversationManager.AddIncomingCall(client.ContactManager.GetContactByUri("sip:alice@example.com"), "tel:+456", false);
+            Assert.True(this.WaitFor("CallRequest +456   "));
+            Assert.Equal(2, this.Events().Count(e => e == "LyncConnected False"));
         }
 
         [Fact]

@@ -12,6 +12,7 @@ namespace LyncWrapper
 
         public bool KillSwitch
         {
+            get { return this.killSwitch; }
             set { this.killSwitch = value; }
         }
 
@@ -27,7 +28,12 @@ namespace LyncWrapper
                 bool lyncRunning = LyncProcessHelper.isProcessRunning();
                 if (!lyncRunning)
                 {
-                    killSwitch = true;
+                    lock (proxy_)
+                    {
+                        if (killSwitch)
+                            break;
+                        killSwitch = true;
+                    }
                     new processDeliversDelegate(proxy_.processCrashed).BeginInvoke(true, null, null);
                     break;
                 }

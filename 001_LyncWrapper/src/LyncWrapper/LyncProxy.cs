@@ -531,7 +531,17 @@ namespace LyncWrapper
 
                     if (this._lyncClient != null && this._lyncClient.State == ClientState.Invalid)
                     {
-                        this.clientDied();
+                        lock (this)
+                        {
+                            // Report the death here unless the process checker already has.
+                            if (this._pobs != null && !this._pobs.KillSwitch)
+                            {
+                                this.processCrashed(true);
+                            }
+
+                            this.clientDied();
+                        }
+
                         this._lyncClient.StateChanged -= this._LyncClient_StateChanged;
                         this._lyncClient.SignInDelayed -= this._LyncClient_SignInDelayed;
                         this._lyncClient.CredentialRequested -= this._LyncClient_CredentialRequested;
